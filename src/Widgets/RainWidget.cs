@@ -11,6 +11,26 @@ internal sealed class RainWidget : WidgetWindow
     private readonly Random _random = new();
     private readonly Pen[] _pens;
 
+    public RainWidget() : base(1, 1, 33)
+    {
+        // Three depth layers, far to near: the nearer a layer, the brighter and thicker its pen.
+        _pens =
+        [
+            new Pen(Color.FromArgb(60, 190, 205, 225), 1f),
+            new Pen(Color.FromArgb(95, 205, 218, 235), 1.3f),
+            new Pen(Color.FromArgb(135, 220, 230, 245), 1.6f),
+        ];
+        // Reset scatters drops over Width and Height, so the window must cover the screen first.
+        PlaceWindow();
+        _drops = new List<Drop>(DropCount);
+        for (var i = 0; i < DropCount; i++)
+        {
+            var drop = new Drop();
+            Reset(drop, initial: true);
+            _drops.Add(drop);
+        }
+    }
+
     protected override void PlaceWindow()
     {
         var screen = Screen.PrimaryScreen?.Bounds ?? new Rectangle(0, 0, Width, Height);
