@@ -1,0 +1,46 @@
+using ZenmeRa.Widgets;
+
+namespace ZenmeRa.Tests;
+
+/// <summary>The CPU and memory widgets' figures, read through the Win32 stand-in from /proc.</summary>
+public sealed class SystemMonitorTests
+{
+    [Fact]
+    public void Cpu_IsReadyWithOneValuePerCore_AndRisesWhileTheCoresAreBusy()
+    {
+        var idle = NextSnapshot(2);
+        Assert.True(idle.Ready);
+        Assert.Equal(Environment.ProcessorCount, idle.CpuCores.Length);
+
+        // One spinning thread per core: the machine's own load must then read near full.
+        var stop = false;
+        var spinners = Enumerable.Range(0, Environment.ProcessorCount)
+            .Select(_ => new Thread(() => { while (!Volatile.Read(ref stop)) { } })).ToList();
+        spinners.ForEach(t => t.Start());
+        MonitorSnapshot busy;
+        try { busy = NextSnapshot(2); }
+        finally { Volatile.Write(ref stop, true); spinners.ForEach(t => t.Join()); }
+
+        Assert.InRange(busy.CpuPercent, 90f, 100f);
+        Assert.True(busy.CpuPercent >= idle.CpuPercent, $"{idle.CpuPercent} -> {busy.CpuPercent}");
+        Assert.All(busy.CpuCores, core => Assert.True(core > 0.8f, "core " + core));
+    }
+
+    [Fact]
+    public void Memory_TotalIsMemTotalOfProcMeminfo()
+    {
+        var line = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
+        var kb = long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
+        Assert.Equal(kb / 1024.0 / 1024.0, NextSnapshot(1).MemTotalGb, 6);
+    }
+
+    /// <summary>Waits for the given number of fresh samples (one a second) and returns the last.</summary>
+    static MonitorSnapshot NextSnapshot(int samples)
+    {
+        var snapshot = SystemMonitor.Snapshot;
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        for (var seen = 0; seen < samples && DateTime.UtcNow < deadline; Thread.Sleep(50))
+            if (SystemMonitor.Snapshot is var next && next != snapshot) { snapshot = next; seen++; }
+        return snapshot;
+    }
+}
