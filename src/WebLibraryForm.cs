@@ -687,6 +687,8 @@ internal sealed class WebLibraryForm : Form
                 case "openMusicFolder":
                     OpenFolder(MusicLibrary.Instance.Root);
                     break;
+
+                default: Log.Write("未知的界面消息: " + cmd); break;
             }
         }
         catch (Exception ex) { Log.Write("处理界面消息失败: " + ex); }
