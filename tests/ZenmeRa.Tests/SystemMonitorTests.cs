@@ -21,8 +21,8 @@ public sealed class SystemMonitorTests
         try { busy = NextSnapshot(2); }
         finally { Volatile.Write(ref stop, true); spinners.ForEach(t => t.Join()); }
 
+        // Not compared with the idle reading: other work on the machine may already have filled it.
         Assert.InRange(busy.CpuPercent, 90f, 100f);
-        Assert.True(busy.CpuPercent >= idle.CpuPercent, $"{idle.CpuPercent} -> {busy.CpuPercent}");
         Assert.All(busy.CpuCores, core => Assert.True(core > 0.8f, "core " + core));
     }
 
