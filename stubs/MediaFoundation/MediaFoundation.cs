@@ -244,9 +244,10 @@ static class FFmpeg
         return new Info(w, h, rate, num / den, duration);
     }
 
+    // Standard input is redirected too: the program's own is the page's message channel.
     public static Process Start(string exe, string args) => Process.Start(new ProcessStartInfo(exe, args)
     {
-        UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
     })!;
 
     public static string Quote(string path) => "\"" + path.Replace("\"", "\\\"") + "\"";
