@@ -26,8 +26,16 @@ internal sealed class WallpaperHost : IDisposable
     {
         if (!File.Exists(path)) throw new FileNotFoundException("文件不存在：" + path);
         var kind = WallpaperLibrary.KindOf(path) ?? throw new NotSupportedException("不支持的文件类型：" + Path.GetExtension(path));
+        Bitmap? image = null;
+        if (kind == WallpaperKind.Image)
+        {
+            // Copied out of the stream, so the file is not held open while it is shown.
+            using var stream = File.OpenRead(path);
+            using var loaded = Image.FromStream(stream);
+            image = new Bitmap(loaded);
+        }
         var window = EnsureWindow();
-        if (kind == WallpaperKind.Video)
+        if (image == null)
         {
             if (_video == null)
             {
@@ -36,16 +44,9 @@ internal sealed class WallpaperHost : IDisposable
             }
             if (!_video.IsAttached) _video.Attach(window.Handle);
             _video.Play(path);
-            SetImage(null);
         }
-        else
-        {
-            // Copied out of the stream, so the file is not held open while it is shown.
-            using (var stream = File.OpenRead(path))
-            using (var loaded = Image.FromStream(stream))
-                SetImage(new Bitmap(loaded));
-            _video?.Dispose();
-        }
+        else _video?.Dispose();
+        SetImage(image);
         CurrentPath = path;
         CurrentKind = kind;
         Log.Write("设置壁纸: " + path);
