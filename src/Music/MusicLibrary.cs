@@ -91,8 +91,9 @@ internal sealed class MusicLibrary
             var info = new FileInfo(path);
             string key = path + "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks;
             TimeSpan duration;
-            lock (_gate) _durations.TryGetValue(key, out duration);
-            if (duration == TimeSpan.Zero)
+            bool known;
+            lock (_gate) known = _durations.TryGetValue(key, out duration);
+            if (!known)
             {
                 try
                 {

@@ -62,7 +62,7 @@ public class MediaFoundationReader : WaveStream
         using var output = new MemoryStream();
         process.StandardOutput.BaseStream.CopyTo(output);
         process.WaitForExit();
-        error = stderr.Result.Trim();
+        error = stderr.Result.Trim().Replace('\n', ' ');
         return process.ExitCode == 0 ? output.ToArray() : [];
     }
 }

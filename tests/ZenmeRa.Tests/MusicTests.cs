@@ -22,14 +22,15 @@ public sealed class MusicTests
         Wav(Path.Combine(files, "歌 - 歌手.wav"), 1);
         Wav(Path.Combine(files, "歌手名", "c.wav"), 1);
         File.WriteAllText(Path.Combine(files, "歌手名", "notes.txt"), "not music");
-        var tracks = Rescan(app, 3).GetProperty("music");
+        File.WriteAllText(Path.Combine(files, "0坏.mp3"), "not music either");
+        var tracks = Rescan(app, 4).GetProperty("music");
         Assert.Equal(["歌手名"], tracks.GetProperty("categories").EnumerateArray().Select(c => c.GetString()));
         var a = tracks.GetProperty("tracks").EnumerateArray().Single(t => t.GetProperty("title").GetString() == "a");
         Assert.Equal(new FileInfo(Path.Combine(files, "a.wav")).Length, a.GetProperty("size").GetInt64());
         Assert.InRange(a.GetProperty("duration").GetDouble(), 1.9, 2.1);
 
         app.Send(new { cmd = "playLocal", index = -1 });
-        app.Send(new { cmd = "playLocal", index = 3 });
+        app.Send(new { cmd = "playLocal", index = 4 });
         Assert.Equal(JsonValueKind.Null, app.State().GetProperty("player").GetProperty("path").ValueKind);
 
         var second = tracks.GetProperty("tracks")[1].GetProperty("path").GetString();
@@ -40,6 +41,11 @@ public sealed class MusicTests
         Player(app, p => Path.GetFileName(p.GetProperty("path").GetString()) == "c.wav" && p.GetProperty("queue").GetString() == "歌手名");
         app.Send(new { cmd = "playArtist", artist = "歌手" });
         Player(app, p => Path.GetFileName(p.GetProperty("path").GetString()) == "歌 - 歌手.wav" && p.GetProperty("queue").GetString() == "歌手");
+
+        // A track that does not open is logged and the next one plays.
+        app.Send(new { cmd = "playLocal", index = 0 });
+        Player(app, p => p.GetProperty("path").GetString() == second && p.GetProperty("queue").GetString() == "本地音乐");
+        Assert.Contains("播放失败，跳过 " + Path.Combine(files, "0坏.mp3"), app.ReadLog());
 
         app.Send(new { cmd = "playArtist", artist = "其他", path = Path.Combine(files, "a.wav") });
         var player = Player(app, p => p.GetProperty("title").GetString() == "a");
