@@ -137,9 +137,9 @@ internal sealed class WidgetConfig
         {
             "wave" => ("音乐律动", 360, 110, "bars", "bottom", 24f, "#22D3EE", "#A855F7"),
             "text" => ("文字", 320, 90, "plain", "center", 36f, "#F472B6", "#60A5FA"),
-            "disk" => ("磁盘", 300, 160, "bars", "bottomRight", 32f, "#34D399", "#60A5FA"),
+            "disk" => ("磁盘", 300, 120, "bars", "bottomRight", 32f, "#34D399", "#60A5FA"),
             "date" => ("日期", 320, 150, "signature", "topLeft", 40f, "#F5D08A", "#FCA5A5"),
-            "cpu" => ("处理器", 260, 140, "line", "right", 32f, "#F472B6", "#FB923C"),
+            "cpu" => ("处理器", 260, 140, "line", "top", 32f, "#F472B6", "#FB923C"),
             "gpu" => ("显卡", 260, 150, "bars", "right", 32f, "#A3E635", "#22D3EE"),
             "memory" => ("内存", 260, 140, "ring", "bottomLeft", 32f, "#FBBF24", "#F472B6"),
             "image" => ("图片", 260, 200, "single", "left", 28f, "#60A5FA", "#A78BFA"),
