@@ -111,30 +111,42 @@ public sealed class WidgetTests
         Thread.Sleep(1000);
         var stored = Store(app).GetProperty("items")[0];
         Assert.Equal(("free", x - 100, w + 60), (stored.GetProperty("anchor").GetString(), stored.GetProperty("posX").GetInt32(), stored.GetProperty("width").GetInt32()));
+        // The style and z-order calls of edit mode (the Win32 stand-in on Mono) went through.
+        Assert.DoesNotContain("处理界面消息失败", app.ReadLog());
     }
 
     [Fact]
-    public void Images_GridAndCarouselShowThem_AndClearEmptiesThem()
+    public void Images_PickedInTheDialog_AtMostNine_GridAndCarouselShowThem_ClearEmpties()
     {
         using var app = new AppProcess();
-        var files = new[] { Color.Red, Color.Lime, Color.Blue }.Select((color, i) => Solid(app, $"p{i}.png", color)).ToArray();
+        var colors = new[] { Color.Red, Color.Lime, Color.Blue }.Concat(Enumerable.Repeat(Color.Gray, 8)).ToArray();
+        var names = colors.Select((color, i) => Solid(app, $"p{i:00}.png", color)).ToArray();
         app.Send(new { cmd = "addWidget", kind = "image" });
-        var widget = JsonSerializer.Deserialize<Dictionary<string, object?>>(Items(app.WaitFor("widgets", m => Items(m).Length == 1))[0].GetRawText())!;
+        var id = Items(app.WaitFor("widgets", m => Items(m).Length == 1))[0].GetProperty("id").GetString();
 
-        widget["images"] = files; widget["style"] = "grid";
+        // Mono's file dialog opens with the file name box focused; it takes quoted full paths.
+        var windows = Windows();
+        app.Send(new { cmd = "pickWidgetImages", id });
+        WaitWindows(windows + 1);
+        Thread.Sleep(500);
+        Xdotool($"type --delay 10 '{string.Join(" ", names.Select(n => $"\"{n}\""))}'");
+        Xdotool("key Return");
+        var picked = Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("images").GetArrayLength() > 0))[0];
+        Assert.Equal(names.Take(9), picked.GetProperty("images").EnumerateArray().Select(i => i.GetString()));
+
+        var widget = JsonSerializer.Deserialize<Dictionary<string, object?>>(picked.GetRawText())!;
+        widget["style"] = "grid";
         app.Send(new { cmd = "updateWidget", widget });
         using (var grid = Preview(app, Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("style").GetString() == "grid"))[0]))
-            Assert.Equal(new[] { Color.Red, Color.Lime, Color.Blue }.Select(c => c.ToArgb()),
-                new[] { 1, 3, 5 }.Select(s => grid.GetPixel(grid.Width * s / 6, grid.Height / 2).ToArgb()));
+            Assert.Equal(colors.Take(3).Select(c => c.ToArgb()), new[] { 1, 3, 5 }.Select(s => grid.GetPixel(grid.Width * s / 6, grid.Height / 2).ToArgb()));
 
         widget["style"] = "carousel";
         app.Send(new { cmd = "updateWidget", widget });
         using (var carousel = Preview(app, Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("style").GetString() == "carousel"))[0]))
             Assert.Equal(Color.Red.ToArgb(), carousel.GetPixel(carousel.Width * 5 / 6, carousel.Height / 2).ToArgb());
 
-        app.Send(new { cmd = "clearWidgetImages", id = widget["id"]!.ToString() });
-        var cleared = Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("images").GetArrayLength() == 0))[0];
-        using var empty = Preview(app, cleared);
+        app.Send(new { cmd = "clearWidgetImages", id });
+        using var empty = Preview(app, Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("images").GetArrayLength() == 0))[0]);
         Assert.Equal(0, Count(empty, IsRed));
     }
 
@@ -222,9 +234,9 @@ public sealed class WidgetTests
 
     static string Solid(AppProcess app, string name, Color color)
     {
-        var path = Path.Combine(app.BaseDir, name);
         using var bitmap = new Bitmap(60, 60);
         using (var g = Graphics.FromImage(bitmap)) g.Clear(color);
+        var path = Path.Combine(app.BaseDir, name);
         bitmap.Save(path, ImageFormat.Png);
         return path;
     }
