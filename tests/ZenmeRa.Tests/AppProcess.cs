@@ -108,8 +108,8 @@ internal sealed class AppProcess : IDisposable
         Directory.CreateDirectory(to);
         foreach (var file in Directory.GetFiles(from))
             File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        foreach (var dir in Directory.GetDirectories(from))
-            if (Path.GetFileName(dir) != "data") Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+        // Only the page: data, wallpapers and music made by a hand-started run stay behind.
+        if (Directory.Exists(Path.Combine(from, "Web"))) Copy(Path.Combine(from, "Web"), Path.Combine(to, "Web"));
     }
 
     /// <summary>The program's own build output (src/bin/&lt;configuration&gt;/net48), found from this test's folder.</summary>

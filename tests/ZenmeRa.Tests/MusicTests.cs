@@ -222,7 +222,7 @@ public sealed class MusicTests
     }
 
     /// <summary>A 16-bit mono 8 kHz sine WAV of the given length.</summary>
-    static void Wav(string path, double seconds)
+    internal static void Wav(string path, double seconds)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         int samples = (int)(8000 * seconds);

@@ -22,14 +22,14 @@ public sealed class WallpaperTests
     }
 
     /// <summary>Three seconds of ffmpeg's 640x360 test pattern as H.264 MP4.</summary>
-    static string MakeVideo(AppProcess app)
+    internal static string MakeVideo(AppProcess app)
     {
         var file = Path.Combine(Root(app), "clip.mp4");
         Ffmpeg($"-f lavfi -i testsrc=size=640x360:rate=25:duration=3 -pix_fmt yuv420p \"{file}\"");
         return file;
     }
 
-    static string MakeImage(AppProcess app)
+    internal static string MakeImage(AppProcess app)
     {
         var file = Path.Combine(Root(app), "still.png");
         using var bitmap = new Bitmap(640, 360);
