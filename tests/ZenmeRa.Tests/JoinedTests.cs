@@ -64,7 +64,7 @@ public sealed class JoinedTests
     public void WaveWidget_BarsMoveWhileMusicPlays()
     {
         using var app = new AppProcess();
-        MusicTests.Wav(System.IO.Path.Combine(app.BaseDir, "music", "files", "曲.wav"), 8);
+        MusicTests.Wav(System.IO.Path.Combine(app.BaseDir, "music", "files", "曲.wav"), 8, pulse: true);
         app.Send(new { cmd = "rescanMusic" });
         app.WaitFor("state", s => s.GetProperty("music").GetProperty("tracks").GetArrayLength() == 1);
         app.Send(new { cmd = "addWidget", kind = "wave" });
@@ -76,11 +76,10 @@ public sealed class JoinedTests
 
         app.Send(new { cmd = "playLocal", index = 0 });
         app.WaitFor("player", m => m.GetProperty("player").GetProperty("position").GetDouble() > 1);
-        var playing = Grab(bounds);
-        Thread.Sleep(300);
-        var later = Grab(bounds);
-        Assert.True(Changed(silent, playing) > 200, "the bars did not rise with the music");
-        Assert.True(Changed(playing, later) > 20, "the bars stood still");
+        var frames = new List<Bitmap>();
+        for (int i = 0; i < 10; i++, Thread.Sleep(100)) frames.Add(Grab(bounds));
+        Assert.True(frames.Max(f => Changed(silent, f)) > 200, "the bars did not rise with the music");
+        Assert.True(frames.Skip(1).Max(f => Changed(frames[0], f)) > 100, "the bars did not follow the pulses");
     }
 
     static Bitmap Grab(Rectangle bounds)

@@ -222,7 +222,8 @@ public sealed class MusicTests
     }
 
     /// <summary>A 16-bit mono 8 kHz sine WAV of the given length.</summary>
-    internal static void Wav(string path, double seconds)
+    // A pulsing track is on and off every quarter second, so a spectrum of it has to move.
+    internal static void Wav(string path, double seconds, bool pulse = false)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         int samples = (int)(8000 * seconds);
@@ -233,6 +234,6 @@ public sealed class MusicTests
         w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
         w.Write(Encoding.ASCII.GetBytes("data"));
         w.Write(samples * 2);
-        for (int i = 0; i < samples; i++) w.Write((short)(Math.Sin(i * 2 * Math.PI * 440 / 8000) * 8000));
+        for (int i = 0; i < samples; i++) w.Write((short)(pulse && i / 2000 % 2 == 1 ? 0 : Math.Sin(i * 2 * Math.PI * 440 / 8000) * 8000));
     }
 }

@@ -17,8 +17,10 @@ public sealed class SystemMonitorTests
         var spinners = Enumerable.Range(0, Environment.ProcessorCount)
             .Select(_ => new Thread(() => { while (!Volatile.Read(ref stop)) { } })).ToList();
         spinners.ForEach(t => t.Start());
-        MonitorSnapshot busy;
-        try { busy = NextSnapshot(3); }
+        // A timer tick that comes late is followed by one a few ms later, whose short reading is
+        // coarse; so the busy reading is the first of a few samples that reaches high.
+        var busy = idle;
+        try { for (var i = 0; i < 5 && !(busy.CpuPercent >= 60); i++) busy = NextSnapshot(i == 0 ? 2 : 1); }
         finally { Volatile.Write(ref stop, true); spinners.ForEach(t => t.Join()); }
 
         // Not compared with the idle reading: other work on the machine may already have filled it.

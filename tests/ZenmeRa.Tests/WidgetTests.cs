@@ -95,6 +95,8 @@ public sealed class WidgetTests
         var (x, y) = (screenWidth - w - clock.GetProperty("offsetX").GetInt32(), clock.GetProperty("offsetY").GetInt32());
 
         app.Send(new { cmd = "beginWidgetDrag", id });
+        // The state asked after a command shows the command was taken in; the window then settles.
+        app.State();
         Thread.Sleep(1000);
         Drag(x + w / 2, y + h / 2, -100, 50);
         var moved = Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("anchor").GetString() == "free"))[0];
@@ -106,6 +108,7 @@ public sealed class WidgetTests
         Assert.Equal((x - 100, h + 30), (resized.GetProperty("posX").GetInt32(), resized.GetProperty("height").GetInt32()));
 
         app.Send(new { cmd = "endWidgetDrag" });
+        app.State();
         Thread.Sleep(500);
         Drag(x - 100 + w / 2, y + 50 + h / 2, 80, 0);
         Thread.Sleep(1000);
@@ -124,12 +127,19 @@ public sealed class WidgetTests
         app.Send(new { cmd = "addWidget", kind = "image" });
         var id = Items(app.WaitFor("widgets", m => Items(m).Length == 1))[0].GetProperty("id").GetString();
 
-        // Mono's file dialog opens with the file name box focused; it takes quoted full paths.
-        var windows = Windows();
+        // Mono's file dialog opens with the file name box focused: a folder typed there is opened,
+        // then, with a click back into the box, the quoted names are taken from it. Short names
+        // keep the typing within a slow run.
+        var windows = WindowIds();
         app.Send(new { cmd = "pickWidgetImages", id });
-        WaitWindows(windows + 1);
+        WaitWindows(windows.Length + 1);
+        var dialog = WindowIds().Except(windows).Single();
         Thread.Sleep(500);
-        Xdotool($"type --delay 10 '{string.Join(" ", names.Select(n => $"\"{n}\""))}'");
+        Xdotool($"type --delay 10 '{app.BaseDir}'");
+        Xdotool("key Return");
+        Thread.Sleep(1000);
+        Xdotool($"mousemove --window {dialog} 300 363 click 1");
+        Xdotool($"type --delay 10 '{string.Join(" ", names.Select(n => $"\"{Path.GetFileName(n)}\""))}'");
         Xdotool("key Return");
         var picked = Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("images").GetArrayLength() > 0))[0];
         Assert.Equal(names.Take(9), picked.GetProperty("images").EnumerateArray().Select(i => i.GetString()));
@@ -250,7 +260,9 @@ public sealed class WidgetTests
     }
 
     /// <summary>The visible top-level windows on the display (the program's form, widgets, rain).</summary>
-    static int Windows() => Xdotool("search --onlyvisible --maxdepth 1 --name ^").Split('\n').Count(l => l.Length > 0);
+    static string[] WindowIds() => Xdotool("search --onlyvisible --maxdepth 1 --name ^").Split('\n').Where(l => l.Length > 0).ToArray();
+
+    static int Windows() => WindowIds().Length;
 
     static void WaitWindows(int expected)
     {

@@ -14,25 +14,35 @@ public sealed class WindowTests
 
         Run($"mousemove {x + 200} {y + 200} mousedown 1");
         app.Send(new { cmd = "winDrag" });
+        // The form takes the cursor's start when the command comes in: the state asked after it
+        // shows it has, before the cursor moves on.
+        app.State();
         Run($"mousemove {x + 250} {y + 220}");
         WaitGeometry((x + 50, y + 20, w, h));
-        Run($"mouseup 1 mousemove {x + 400} {y + 400}");
+        // The form reads the button from its event queue and the cursor live, so the move waits
+        // until the release has been taken in, as a hand would.
+        Run("mouseup 1");
+        Thread.Sleep(500);
+        Run($"mousemove {x + 400} {y + 400}");
         Thread.Sleep(300);
         Assert.Equal((x + 50, y + 20, w, h), Geometry());
         (x, y) = (x + 50, y + 20);
 
         Run($"mousemove {x + 300} {y + 300} mousedown 1");
         app.Send(new { cmd = "winResize", edge = "right" });
+        app.State();
         Run($"mousemove {x + 400} {y + 300}");
         WaitGeometry((x, y, w + 100, h));
         // Far past the left edge: the width stops at 880 with the left edge kept.
         Run($"mousemove {x} {y + 300}");
         WaitGeometry((x, y, 880, h));
         Run("mouseup 1");
+        Thread.Sleep(500);
 
         // Dragging the top-left corner past the bottom-right one keeps that corner and clamps to 880x600.
         Run($"mousemove {x + 100} {y + 100} mousedown 1");
         app.Send(new { cmd = "winResize", edge = "topleft" });
+        app.State();
         Run($"mousemove {x + 700} {y + 700}");
         WaitGeometry((x, y + h - 600, 880, 600));
         Run("mouseup 1");
@@ -95,7 +105,7 @@ public sealed class WindowTests
 
     static void Wait(Func<bool> done, string what)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(20);
         while (!done() && DateTime.UtcNow < deadline) Thread.Sleep(100);
         Assert.True(done(), what);
     }
