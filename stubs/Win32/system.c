@@ -28,7 +28,9 @@ int32_t NtQuerySystemInformation(int32_t cls, void *info, int32_t length, int32_
     CpuTimes *out = info;
     while (fgets(line, sizeof line, f) && (n + 1) * sizeof(CpuTimes) <= (size_t)length)
     {
-        if (sscanf(line, "cpu%u %llu %llu %llu %llu %llu %llu %llu", &cpu, &v[0], &v[1], &v[2], &v[3], &v[4], &v[5], &v[6]) != 8) continue;
+        /* The first line, "cpu  …", is the machine's total: %u would skip its blanks and read it as a
+           core, so only lines with a digit right after "cpu" are cores. */
+        if (line[3] < '0' || line[3] > '9' || sscanf(line, "cpu%u %llu %llu %llu %llu %llu %llu %llu", &cpu, &v[0], &v[1], &v[2], &v[3], &v[4], &v[5], &v[6]) != 8) continue;
         memset(&out[n], 0, sizeof *out);
         out[n].idle = (int64_t)(v[3] + v[4]) * tick;
         out[n].kernel = (int64_t)(v[2] + v[5] + v[6]) * tick + out[n].idle;

@@ -8,9 +8,19 @@ public sealed class SystemMonitorTests
     [Fact]
     public void Cpu_IsReadyWithOneValuePerCore_AndRisesWhileTheCoresAreBusy()
     {
-        var idle = NextSnapshot(2);
+        NextSnapshot(1);
+        var start = CoreTimes();
+        var idle = NextSnapshot(1);
+        var end = CoreTimes();
         Assert.True(idle.Ready);
         Assert.Equal(Environment.ProcessorCount, idle.CpuCores.Length);
+        // Each core reads what /proc/stat's cpuN line gives for it over about the same second (the
+        // margin covers the few ms between the sample and these reads on a shared runner).
+        for (var i = 0; i < end.Length; i++)
+        {
+            var share = 1 - (double)(end[i].Idle - start[i].Idle) / Math.Max(1, end[i].Total - start[i].Total);
+            Assert.InRange(idle.CpuCores[i], share - 0.25, share + 0.25);
+        }
 
         // One spinning thread per core: the machine's own load must then read near full.
         var stop = false;
@@ -36,6 +46,13 @@ public sealed class SystemMonitorTests
         var kb = long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
         Assert.Equal(kb / 1024.0 / 1024.0, NextSnapshot(1).MemTotalGb, 6);
     }
+
+    /// <summary>Each core's idle (idle + iowait) and total ticks from /proc/stat's cpuN lines.</summary>
+    static (long Idle, long Total)[] CoreTimes() => File.ReadLines("/proc/stat")
+        .Where(l => l.Length > 3 && l.StartsWith("cpu") && char.IsDigit(l[3]))
+        .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(7).Select(long.Parse).ToArray())
+        .Select(f => (f[3] + f[4], f.Sum()))
+        .ToArray();
 
     /// <summary>Waits for the given number of fresh samples (one a second) and returns the last.</summary>
     static MonitorSnapshot NextSnapshot(int samples)
