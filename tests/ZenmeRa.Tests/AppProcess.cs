@@ -88,6 +88,9 @@ internal sealed class AppProcess : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        // A HOME of its own: Mono keeps the file dialog's size, last folder and recent names there,
+        // so each copy starts as a new user's would, whatever earlier runs left in the account.
+        info.EnvironmentVariables["HOME"] = Directory.CreateDirectory(Path.Combine(BaseDir, "home")).FullName;
         _process = Process.Start(info)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
         _process.ErrorDataReceived += (_, _) => { };

@@ -127,19 +127,16 @@ public sealed class WidgetTests
         app.Send(new { cmd = "addWidget", kind = "image" });
         var id = Items(app.WaitFor("widgets", m => Items(m).Length == 1))[0].GetProperty("id").GetString();
 
-        // Mono's file dialog opens with the file name box focused: a folder typed there is opened,
-        // then, with a click back into the box, the quoted names are taken from it. Short names
-        // keep the typing within a slow run.
+        // Mono's file dialog, opened fresh in the copy's own HOME, has the file name box focused and
+        // takes the quoted full paths from it. With no window manager, keys go to the window under
+        // the pointer, so the pointer is put on the dialog's centre first.
         var windows = WindowIds();
         app.Send(new { cmd = "pickWidgetImages", id });
         WaitWindows(windows.Length + 1);
         var dialog = WindowIds().Except(windows).Single();
         Thread.Sleep(500);
-        Xdotool($"type --delay 10 '{app.BaseDir}'");
-        Xdotool("key Return");
-        Thread.Sleep(1000);
-        Xdotool($"mousemove --window {dialog} 300 363 click 1");
-        Xdotool($"type --delay 10 '{string.Join(" ", names.Select(n => $"\"{Path.GetFileName(n)}\""))}'");
+        Xdotool($"mousemove --window {dialog} --polar 0 0");
+        Xdotool($"type --delay 10 '{string.Join(" ", names.Select(n => $"\"{n}\""))}'");
         Xdotool("key Return");
         var picked = Items(app.WaitFor("widgets", m => Items(m)[0].GetProperty("images").GetArrayLength() > 0))[0];
         Assert.Equal(names.Take(9), picked.GetProperty("images").EnumerateArray().Select(i => i.GetString()));
