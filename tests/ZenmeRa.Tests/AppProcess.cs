@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace ZenmeRa.Tests;
@@ -30,7 +31,8 @@ internal sealed class AppProcess : IDisposable
     public void Restart()
     {
         Send(new { cmd = "winClose" });
-        if (!_process.WaitForExit(15000)) _process.Kill();
+        _process.WaitForExit(15000);
+        Kill();
         Launch();
     }
 
@@ -79,9 +81,10 @@ internal sealed class AppProcess : IDisposable
     void Launch()
     {
         bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        var info = new ProcessStartInfo(windows ? Path.Combine(BaseDir, "ZenmeRa.exe") : "mono")
+        // In a process group of its own (setsid keeps the pid), so that Kill also ends what it started.
+        var info = new ProcessStartInfo(windows ? Path.Combine(BaseDir, "ZenmeRa.exe") : "setsid")
         {
-            Arguments = windows ? "" : "--debug ZenmeRa.exe",
+            Arguments = windows ? "" : "mono --debug ZenmeRa.exe",
             WorkingDirectory = BaseDir,
             UseShellExecute = false,
             RedirectStandardInput = true,
@@ -102,9 +105,23 @@ internal sealed class AppProcess : IDisposable
 
     public void Dispose()
     {
-        try { if (!_process.HasExited) { _process.Kill(); _process.WaitForExit(5000); } } catch (InvalidOperationException) { }
+        try { Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
         try { Directory.Delete(BaseDir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
+
+    /// <summary>
+    /// Ends the program and, under Mono, its whole process group: a child that Mono had forked but
+    /// not yet started when the program was killed waits for it forever, holding the program's X
+    /// connection, so its windows would stay on the display for the tests after.
+    /// </summary>
+    void Kill()
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) { if (!_process.HasExited) _process.Kill(); }
+        else kill(-_process.Id, 9);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    static extern int kill(int pid, int signal);
 
     static void Copy(string from, string to)
     {

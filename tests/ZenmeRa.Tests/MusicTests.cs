@@ -62,8 +62,10 @@ public sealed class MusicTests
         Rescan(app, 3);
         string Track(string name) => Path.Combine(files, name + ".wav");
 
+        // Before anything plays the progress timer ticks once a second, so the first progress may
+        // come up to a second in: a is known by its path, not by an early position.
         app.Send(new { cmd = "playLocal", index = 0 });
-        Player(app, p => p.GetProperty("playing").GetBoolean() && p.GetProperty("position").GetDouble() is > 0 and < 0.8);
+        Player(app, p => p.GetProperty("playing").GetBoolean() && p.GetProperty("path").GetString() == Track("a") && p.GetProperty("position").GetDouble() > 0);
         app.Send(new { cmd = "playerSeek", value = 1.5 });
         Player(app, p => p.GetProperty("position").GetDouble() >= 1.5, 500);
 
