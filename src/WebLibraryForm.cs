@@ -428,8 +428,12 @@ internal sealed class WebLibraryForm : Form
         }
         else
         {
-            // 限定到当前屏工作区（排除任务栏），避免直接铺满整个虚拟桌面
-            MaximizedBounds = Screen.FromControl(this).WorkingArea;
+            // 限定到当前屏工作区（排除任务栏），避免直接铺满整个虚拟桌面。MaximizedBounds is taken
+            // relative to that screen's corner, so the work area is moved by the screen's origin.
+            var screen = Screen.FromControl(this);
+            var area = screen.WorkingArea;
+            area.Offset(-screen.Bounds.X, -screen.Bounds.Y);
+            MaximizedBounds = area;
             WindowState = FormWindowState.Maximized;
         }
         // Force the post so the page hears the result even when the cached state already matches.
