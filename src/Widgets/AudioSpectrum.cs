@@ -39,13 +39,17 @@ internal sealed class AudioSpectrum
 
     public void Release()
     {
+        WasapiLoopbackCapture? stopped = null;
         lock (_sync)
         {
             // Clamped at zero so an extra Release cannot drive the count negative and desync a
             // later Acquire.
             _refs = Math.Max(0, _refs - 1);
-            if (_refs == 0) StopCapture();
+            if (_refs == 0) stopped = StopCapture();
         }
+        // Disposing waits for the capture thread, which may itself be waiting for _sync in
+        // OnDataAvailable, so it happens outside the lock.
+        stopped?.Dispose();
     }
 
     public void CopyTo(float[] destination)
@@ -78,14 +82,16 @@ internal sealed class AudioSpectrum
         }
     }
 
-    private void StopCapture()
+    /// <summary>Stops and detaches the capture; the caller disposes the one returned outside the lock.</summary>
+    private WasapiLoopbackCapture? StopCapture()
     {
-        if (_capture == null) return;
-        try { _capture.StopRecording(); } catch { }
-        _capture.DataAvailable -= OnDataAvailable;
-        _capture.Dispose();
+        var capture = _capture;
+        if (capture == null) return null;
+        try { capture.StopRecording(); } catch { }
+        capture.DataAvailable -= OnDataAvailable;
         _capture = null;
         Log.Write("音浪采集已停止");
+        return capture;
     }
 
     private void OnDataAvailable(object? sender, WaveInEventArgs e)

@@ -247,7 +247,7 @@ internal static class ClockPainter
         {
             using var dateFont = PaintKit.CreateFont(c.FontFamily, dateSize, FontStyle.Regular);
             PaintKit.DrawText(g, sub, dateFont, PaintKit.Alpha(c.Text, 150),
-                new RectangleF(0, cy + radius * 0.42f, w, dateSize + 8), StringAlignment.Center, StringAlignment.Center);
+                new RectangleF(0, cy + radius + 2, w, dateSize + 8), StringAlignment.Center, StringAlignment.Center);
         }
     }
 
@@ -619,10 +619,13 @@ internal static class ClockPainter
         {
             var blockH = digitH + subH + 8;
             var topY = (h - blockH) / 2f;
-            using (var accentBrush = new LinearGradientBrush(new RectangleF(w / 2f - accentW / 2f, topY - 6, accentW, 3), c.Accent2, c.Accent, 0f))
+            // The bar is at least 24 px or 20% of the width, centred, and sits 6 px above the time;
+            // the gradient spans the whole bar.
+            var barW = Math.Max(24, w * 0.2f);
+            var bar = new RectangleF(w / 2f - barW / 2f, topY - 6, barW, accentW * 0.5f);
+            using (var accentBrush = new LinearGradientBrush(bar, c.Accent2, c.Accent, 0f))
             {
-                // The bar is at least 24 px or 20% of the width, and sits 6 px above the time.
-                g.FillRectangle(accentBrush, w / 2f - accentW / 2f, topY - 6, Math.Max(24, w * 0.2f), accentW * 0.5f);
+                g.FillRectangle(accentBrush, bar);
             }
             PaintKit.DrawText(g, time, digit, c.Text, new RectangleF(0, topY, w, digitH), StringAlignment.Center, StringAlignment.Center);
             if (subH > 0)

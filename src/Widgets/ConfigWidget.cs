@@ -15,7 +15,7 @@ internal sealed class ConfigWidget : WidgetWindow
     private WidgetConfig _config;
     private float[] _levels;
     private float[] _display;
-    private readonly bool _gpuPolling;
+    private bool _gpuPolling;
     private const int GwlExStyle = -20;
     private const int WsExTransparent = 0x20;
 
@@ -54,7 +54,7 @@ internal sealed class ConfigWidget : WidgetWindow
         if (_config.Type == "gpu")
         {
             // Remember that this instance switched GPU polling on, so Dispose switches it off by
-            // this flag rather than by the current Type.
+            // this flag; Apply keeps it in step with the Type.
             _gpuPolling = true;
             SystemMonitor.SetGpuPolling(true);
         }
@@ -78,7 +78,15 @@ internal sealed class ConfigWidget : WidgetWindow
 
     public void Apply(WidgetConfig config)
     {
+        bool wasWave = _config.Type == "wave";
         _config = config.Clone();
+        // A change of kind moves the spectrum reference and GPU polling with it, so that each is
+        // held exactly while the widget is of its kind and Dispose releases what is held.
+        if (wasWave != (_config.Type == "wave"))
+        {
+            if (wasWave) AudioSpectrum.Instance.Release(); else AudioSpectrum.Instance.Acquire();
+        }
+        if (_gpuPolling != (_config.Type == "gpu")) SystemMonitor.SetGpuPolling(_gpuPolling = !_gpuPolling);
         // Reallocate only when the bar count changes, so the decaying levels survive other edits.
         if (_levels.Length != Math.Max(8, _config.BarCount))
         {

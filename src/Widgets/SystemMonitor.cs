@@ -67,6 +67,7 @@ internal static class SystemMonitor
     private static DateTime _lastGpu = DateTime.MinValue;
     private static DateTime _lastDisk = DateTime.MinValue;
     private static int _gpuUsers;
+    private static int _sampling;
     private static GpuReading? _gpu;
 
     private static List<DiskSnapshot> _disks = new();
@@ -107,6 +108,9 @@ internal static class SystemMonitor
 
     private static void Update()
     {
+        // A tick that comes while the last one still samples (nvidia-smi may take up to two
+        // seconds) is skipped, so the CPU baselines and the GPU time stamp have one writer.
+        if (Interlocked.Exchange(ref _sampling, 1) == 1) return;
         try
         {
             SampleCpu(out var cpuPercent, out var cores, out var ready);
@@ -139,7 +143,7 @@ internal static class SystemMonitor
                 MemTotalGb = memTotal,
                 MemUsedGb = memUsed,
                 MemPercent = memTotal > 0 ? memUsed / memTotal * 100 : 0,
-                MemAppsGb = memUsed,
+                MemAppsGb = Math.Max(0, memUsed - memCache - memKernel),
                 MemKernelGb = memKernel,
                 MemCacheGb = memCache,
                 MemFreeGb = memFree,
@@ -159,6 +163,10 @@ internal static class SystemMonitor
         catch (Exception ex)
         {
             Log.Write($"系统监控采样失败: {ex.Message}");
+        }
+        finally
+        {
+            Volatile.Write(ref _sampling, 0);
         }
     }
 

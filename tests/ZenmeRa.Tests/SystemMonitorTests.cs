@@ -40,11 +40,15 @@ public sealed class SystemMonitorTests
     }
 
     [Fact]
-    public void Memory_TotalIsMemTotalOfProcMeminfo()
+    public void Memory_TotalIsMemTotalOfProcMeminfo_AndAppsKernelAndCacheMakeUpTheUsedMemory()
     {
         var line = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
         var kb = long.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
-        Assert.Equal(kb / 1024.0 / 1024.0, NextSnapshot(1).MemTotalGb, 6);
+        var snapshot = NextSnapshot(1);
+        Assert.Equal(kb / 1024.0 / 1024.0, snapshot.MemTotalGb, 6);
+        // The page cache (Buffers + Cached) is never empty on a running machine.
+        Assert.True(snapshot.MemCacheGb > 0);
+        Assert.Equal(snapshot.MemUsedGb, snapshot.MemAppsGb + snapshot.MemKernelGb + snapshot.MemCacheGb, 6);
     }
 
     /// <summary>Each core's idle (idle + iowait) and total ticks from /proc/stat's cpuN lines.</summary>
