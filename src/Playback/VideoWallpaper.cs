@@ -13,6 +13,7 @@ internal sealed class VideoWallpaper : IDisposable
     bool _muted = true;
     bool _disposing;
     bool _retrying;
+    bool _retried;
     readonly SynchronizationContext? _sync = SynchronizationContext.Current;
     public event Action<string>? PlaybackError;
 
@@ -37,10 +38,12 @@ internal sealed class VideoWallpaper : IDisposable
 
     void CreateEngine()
     {
+        // The old engine is shut down first, as in Dispose, so its decoders and callback stop.
+        try { _engine?.Shutdown(); } catch { }
         _engine?.Dispose();
         _engine = null;
         _factory ??= new IMFMediaEngineClassFactory();
-        var attrs = MediaFactory.MFCreateAttributes(4);
+        using var attrs = MediaFactory.MFCreateAttributes(4);
         // The engine renders into this window handle, so Attach must set _hwnd before the engine
         // is created.
         attrs.Set(MediaEngineAttributeKeys.PlaybackHwnd.Guid, (ulong)_hwnd.ToInt64());
@@ -59,7 +62,7 @@ internal sealed class VideoWallpaper : IDisposable
         // Each Play builds a new engine instead of reusing the current one. The first engine still
         // has to exist, which is why Play needs Attach first.
         CreateEngine();
-        _retrying = false;
+        _retrying = _retried = false;
         _source = path;
         _engine.SetSource(path).CheckError();
         _engine.Load();
@@ -97,11 +100,12 @@ internal sealed class VideoWallpaper : IDisposable
 
     void ScheduleRetry()
     {
-        // At most one retry is pending at a time, and nothing is scheduled after Dispose or when
-        // no source was ever played.
-        if (_retrying || _disposing || _source == null)
+        // At most one retry is pending at a time and one is made per Play, so a file that fails
+        // again is not rebuilt forever; nothing is scheduled after Dispose or when no source was
+        // ever played.
+        if (_retrying || _retried || _disposing || _source == null)
             return;
-        _retrying = true;
+        _retrying = _retried = true;
         var source = _source;
         _ = Task.Delay(600).ContinueWith(_ =>
         {
@@ -132,7 +136,8 @@ internal sealed class VideoWallpaper : IDisposable
         }
         finally
         {
-            // Cleared even when the retry throws, so a later error can schedule another retry.
+            // Cleared even when the retry throws; _retried keeps a later error of the same Play
+            // from scheduling another retry.
             _retrying = false;
         }
     }
