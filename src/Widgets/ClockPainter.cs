@@ -138,14 +138,14 @@ internal static class ClockPainter
         var digitH = Math.Min(innerH, digitCol / 0.72f);
         digitCol = digitH * 0.72f;
         var gap = digitCol * 0.14f;
-        var colWidth = digitCol * 0.34f;
+        var colonW = digitCol * 0.34f;
         // This uses the same 1 / 0.34 / 0.14 ratios as units, so total equals units × digitCol and
         // startX centres the row.
-        var total = digitCount * digitCol + colonCount * colWidth + (digitCount + colonCount - 1) * gap;
+        var total = digitCount * digitCol + colonCount * colonW + (digitCount + colonCount - 1) * gap;
         var startX = (w - total) / 2f;
         // 35% of the spare height becomes the gap between the cards and the date.
-        var dateH = dateBlockH > 0 ? Math.Max(0f, (h - inset * 1.2f - digitH - dateBlockH) * 0.35f) : 0f;
-        var startY = (h - (digitH + dateBlockH + dateH)) / 2f;
+        var dateGap = dateBlockH > 0 ? Math.Max(0f, (h - inset * 1.2f - digitH - dateBlockH) * 0.35f) : 0f;
+        var startY = (h - (digitH + dateBlockH + dateGap)) / 2f;
 
         // With BgAlpha in 0..1, the card alpha runs from 141 to 235 (0.6 × 235 to 235). The colour
         // is shifted 12% toward black so the cards stand apart from the panel.
@@ -179,18 +179,18 @@ internal static class ClockPainter
             {
                 var dot = Math.Max(2f, digitCol * 0.09f);
                 using var dotBrush = new SolidBrush(PaintKit.Alpha(c.Text, 235));
-                var cx = x + colWidth / 2f - dot / 2f;
+                var cx = x + colonW / 2f - dot / 2f;
                 // The colon dots sit at 32% and 64% of the card height.
                 g.FillEllipse(dotBrush, cx, startY + digitH * 0.32f, dot, dot);
                 g.FillEllipse(dotBrush, cx, startY + digitH * 0.64f, dot, dot);
-                x += colWidth + gap;
+                x += colonW + gap;
             }
         }
         if (dateBlockH > 0)
         {
             using var dateFont = PaintKit.CreateFont(c.FontFamily, dateSize, FontStyle.Regular);
             PaintKit.DrawText(g, sub, dateFont, PaintKit.Alpha(c.Text, 150),
-                new RectangleF(0, startY + digitH + 6 + dateH, w, dateBlockH), StringAlignment.Center, StringAlignment.Center);
+                new RectangleF(0, startY + digitH + 6 + dateGap, w, dateBlockH), StringAlignment.Center, StringAlignment.Center);
         }
     }
 
@@ -458,8 +458,8 @@ internal static class ClockPainter
 
         var inset = Math.Min(w, h) * 0.08f;
         var innerW = w - inset * 2;
-        var subH0 = string.IsNullOrEmpty(sub) ? 0f : dateFont.GetHeight(g) + 6f;
-        var innerH = h - inset * 1.4f - subH0;
+        var subH = string.IsNullOrEmpty(sub) ? 0f : dateFont.GetHeight(g) + 6f;
+        var innerH = h - inset * 1.4f - subH;
 
         var digitCount = digits.Count(ch => ch != ':');
         var colonCount = digits.Count - digitCount;
@@ -471,8 +471,8 @@ internal static class ClockPainter
         var colonW = digitCol * 0.40f;
         var total = digitCount * digitCol + colonCount * colonW + (digits.Count - 1) * segGap;
         var startX = (w - total) / 2f;
-        var dateH = subH0 > 0 ? Math.Max(0f, (h - inset * 1.4f - digitH - subH0) * 0.35f) : 0f;
-        var startY = (h - (digitH + subH0 + dateH)) / 2f;
+        var dateGap = subH > 0 ? Math.Max(0f, (h - inset * 1.4f - digitH - subH) * 0.35f) : 0f;
+        var startY = (h - (digitH + subH + dateGap)) / 2f;
 
         // Unlit segments are drawn faintly, so all seven bars of every digit stay visible.
         var offColor = PaintKit.Alpha(PaintKit.Blend(c.Bg, c.Text, 0.12f), 42);
@@ -503,10 +503,10 @@ internal static class ClockPainter
             startX += digitCol + segGap;
         }
 
-        if (subH0 > 0)
+        if (subH > 0)
         {
             PaintKit.DrawText(g, sub, dateFont, PaintKit.Alpha(c.Text, 140),
-                new RectangleF(0, startY + digitH + 6 + dateH, w, subH0), StringAlignment.Center, StringAlignment.Center);
+                new RectangleF(0, startY + digitH + 6 + dateGap, w, subH), StringAlignment.Center, StringAlignment.Center);
         }
     }
 
@@ -532,7 +532,7 @@ internal static class ClockPainter
     {
         // A character with no entry in the map leaves all seven segments unlit. char.IsDigit is
         // also true for non-ASCII decimal digits, and those land here.
-        var map = SegmentMap.TryGetValue(digit, out var v) ? v : "";
+        var litSegments = SegmentMap.TryGetValue(digit, out var v) ? v : "";
         var w = rect.Width;
         var h = rect.Height;
         var t = thickness;
@@ -556,7 +556,7 @@ internal static class ClockPainter
 
         foreach (var (name, bar) in bars)
         {
-            var lit = map.Contains(name);
+            var lit = litSegments.Contains(name);
             var color = lit ? on : off;
             // The glow is drawn under the lit bar, 1.4 px larger on every side.
             if (lit)

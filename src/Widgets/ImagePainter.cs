@@ -60,8 +60,8 @@ internal static class ImagePainter
     {
         var bitmap = Load(path);
         if (bitmap == null) return;
-        using var path2 = Round.Create(Rectangle.Round(rect), radius);
-        g.SetClip(path2);
+        using var clip = Round.Create(Rectangle.Round(rect), radius);
+        g.SetClip(clip);
         // The larger ratio is taken so the image fills both dimensions; the overflow on the other
         // axis is cropped equally on each side.
         var scale = Math.Max(rect.Width / bitmap.Width, rect.Height / bitmap.Height);

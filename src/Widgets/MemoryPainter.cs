@@ -37,17 +37,17 @@ internal static class MemoryPainter
         PaintKit.DrawText(g, $"{Math.Round(snap.MemPercent)}%", valueFont, c.Text, new RectangleF(cx - radius, cy - radius, radius * 2, radius * 2), StringAlignment.Center, StringAlignment.Center, false);
 
         var textLeft = cx + radius + 14;
-        var textRight = w - textLeft - 10;
+        var textWidth = w - textLeft - 10;
         // With too little room to the right of the ring, only the ring and its centre figure are
         // drawn.
-        if (textRight <= 70) return;
+        if (textWidth <= 70) return;
 
         using var usedFont = PaintKit.CreateFont(c.FontFamily, Math.Max(11f, c.FontSize * 0.46f), FontStyle.Bold);
         using var subFont = PaintKit.CreateFont(c.FontFamily, Math.Max(8f, c.FontSize * 0.24f), FontStyle.Regular);
-        PaintKit.DrawText(g, $"{snap.MemUsedGb:0.0} / {snap.MemTotalGb:0} GB", usedFont, c.Text, new RectangleF(textLeft, h * 0.30f, textRight, 26f), StringAlignment.Near, StringAlignment.Center, false);
-        PaintKit.DrawText(g, $"已用 {Math.Round(snap.MemPercent)}%", subFont, PaintKit.Alpha(c.Text, 120), new RectangleF(textLeft, h * 0.46f, textRight, 18f), StringAlignment.Near, StringAlignment.Center, false);
+        PaintKit.DrawText(g, $"{snap.MemUsedGb:0.0} / {snap.MemTotalGb:0} GB", usedFont, c.Text, new RectangleF(textLeft, h * 0.30f, textWidth, 26f), StringAlignment.Near, StringAlignment.Center, false);
+        PaintKit.DrawText(g, $"已用 {Math.Round(snap.MemPercent)}%", subFont, PaintKit.Alpha(c.Text, 120), new RectangleF(textLeft, h * 0.46f, textWidth, 18f), StringAlignment.Near, StringAlignment.Center, false);
 
-        var barRect = new RectangleF(textLeft, h * 0.66f, textRight, Math.Max(4f, h * 0.045f));
+        var barRect = new RectangleF(textLeft, h * 0.66f, textWidth, Math.Max(4f, h * 0.045f));
         using (var barPath = Round.Create(Rectangle.Round(barRect), (int)(barRect.Height / 2)))
         using (var barBack = new SolidBrush(PaintKit.Alpha(c.Text, 30)))
             g.FillPath(barBack, barPath);
@@ -98,12 +98,12 @@ internal static class MemoryPainter
             g.SetClip(clipPath);
             foreach (var seg in segments)
             {
-                var width = (float)(seg.Item1 / total * barRect.Width);
+                var width = (float)(seg.Value / total * barRect.Width);
                 // Segments of half a pixel or narrower are skipped and do not advance x, so later
                 // segments close the gap.
                 if (width <= 0.5f) continue;
-                using var seg2 = new SolidBrush(seg.Item2);
-                g.FillRectangle(seg2, x, barRect.Top, width, barRect.Height);
+                using var brush = new SolidBrush(seg.Color);
+                g.FillRectangle(brush, x, barRect.Top, width, barRect.Height);
                 x += width;
             }
             g.ResetClip();
@@ -111,10 +111,10 @@ internal static class MemoryPainter
 
         var rows = new[]
         {
-            (Name: "应用", Value: segments[0].Item1, Color: c.Accent),
-            (Name: "内核", Value: segments[1].Item1, Color: c.Accent2),
-            (Name: "缓存", Value: segments[2].Item1, Color: segments[2].Item2),
-            (Name: "可用", Value: segments[3].Item1, Color: PaintKit.Alpha(c.Text, 80)),
+            (Name: "应用", Value: segments[0].Value, Color: c.Accent),
+            (Name: "内核", Value: segments[1].Value, Color: c.Accent2),
+            (Name: "缓存", Value: segments[2].Value, Color: segments[2].Color),
+            (Name: "可用", Value: segments[3].Value, Color: PaintKit.Alpha(c.Text, 80)),
         };
 
         var rowTop = barRect.Bottom + Math.Max(8f, h * 0.06f);

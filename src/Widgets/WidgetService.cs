@@ -82,8 +82,8 @@ internal sealed class WidgetService
     }
     public void SetDragMode(string id)
     {
-        foreach (var (wid, window) in _windows)
-            window.SetDragMode(string.Equals(wid, id, StringComparison.OrdinalIgnoreCase));
+        foreach (var (widgetId, window) in _windows)
+            window.SetDragMode(string.Equals(widgetId, id, StringComparison.OrdinalIgnoreCase));
     }
     public void MoveWidget(string id, int x, int y)
     {
