@@ -137,14 +137,13 @@ internal static class PreviewFrames
             var target = 0.0;
             // Media Foundation timestamps are in 100-nanosecond units, so 2.0 seconds is
             // 20,000,000 ticks.
-            var limitTicks = (long)(seconds * 10_000_000.0);
+            var limitTicks = (long)(seconds * TimeSpan.TicksPerSecond);
             var guard = 0;
 
             while (true)
             {
-                var flags = reader.ReadSample(SourceReaderIndex.FirstVideoStream,
+                using var sample = reader.ReadSample(SourceReaderIndex.FirstVideoStream,
                     SourceReaderControlFlag.None, out _, out var streamFlags, out var timestamp);
-                using var sample = flags;
 
                 if ((streamFlags & SourceReaderFlag.EndOfStream) != 0)
                     break;
@@ -160,7 +159,7 @@ internal static class PreviewFrames
                     break;
                 // Frames that arrive before the next target time are dropped, which thins a 30 or
                 // 60 fps source down to the requested rate.
-                if (timestamp < target * 10_000_000.0)
+                if (timestamp < target * TimeSpan.TicksPerSecond)
                     continue;
 
                 var bmp = ToBitmap(sample, width, height, maxWidth);

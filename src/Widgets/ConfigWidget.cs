@@ -21,8 +21,8 @@ internal sealed class ConfigWidget : WidgetWindow
 
     // ---- 拖动 / 缩放（编辑布局模式） ----
     private bool _dragMode;
-    private const int MinWidth = 120;
-    private const int MinHeight = 48;
+    internal const int MinWidth = 120;
+    internal const int MinHeight = 48;
     private bool _dragging;
     private bool _moved;
     private string _resizeEdge = "";
@@ -332,11 +332,11 @@ internal sealed class ConfigWidget : WidgetWindow
         using var path = Round.Create(Rectangle.Round(labelRect), 5);
         using var back = new SolidBrush(Color.FromArgb(228, 15, 23, 42));
         g.FillPath(back, path);
-        PaintKit.DrawText(g, label, font, Color.White, new RectangleF(labelRect.X, labelRect.Y, labelRect.Width, labelRect.Height), StringAlignment.Center, StringAlignment.Center, false);
+        PaintKit.DrawText(g, label, font, Color.White, labelRect, StringAlignment.Center, StringAlignment.Center, false);
     }
 
     // ---------------- 音频可视化 ----------------
-    private readonly float[] _spectrum = new float[64];
+    private readonly float[] _spectrum = new float[AudioSpectrum.Bands];
     private readonly DateTime _start = DateTime.Now;
 
     private void Resample()

@@ -100,8 +100,8 @@ internal sealed class WidgetConfig
         SignatureAlpha = Math.Clamp(SignatureAlpha, 0, 1);
         // Zero means the value never came, so it takes the default rather than the minimum.
         // The minimum size is the one edit layout allows (ConfigWidget.MinWidth/MinHeight).
-        Width = Width <= 0 ? d.Width : Math.Clamp(Width, 120, 4000);
-        Height = Height <= 0 ? d.Height : Math.Clamp(Height, 48, 3000);
+        Width = Width <= 0 ? d.Width : Math.Clamp(Width, ConfigWidget.MinWidth, 4000);
+        Height = Height <= 0 ? d.Height : Math.Clamp(Height, ConfigWidget.MinHeight, 3000);
         Radius = Math.Clamp(Radius, 0, 64);
         FontSize = FontSize <= 0 ? d.FontSize : Math.Clamp(FontSize, 9f, 240f);
         BarCount = BarCount <= 0 ? d.BarCount : Math.Clamp(BarCount, 8, 96);
