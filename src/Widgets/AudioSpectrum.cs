@@ -5,12 +5,12 @@ using NAudio.Wave;
 namespace ZenmeRa.Widgets;
 
 /// <summary>系统播放音频的实时 64 频段频谱：WASAPI 回环采集 + Hann 窗 1024 点 FFT。</summary>
+/// <remarks>
+/// Shared loopback capture is started by the first Acquire and stopped by the last Release;
+/// levels are read through CopyTo under the same lock.
+/// </remarks>
 internal sealed class AudioSpectrum
 {
-    /// <summary>
-    /// Shared loopback capture is started by the first Acquire and stopped by the last Release;
-    /// levels are read through CopyTo under the same lock.
-    /// </summary>
     public const int Bands = 64;
     private const int FftSize = 1024;
     private const int FftPower = 10;

@@ -33,10 +33,9 @@ internal sealed class RainWidget : WidgetWindow
 
     protected override void PlaceWindow()
     {
-        var screen = Screen.PrimaryScreen?.Bounds ?? new Rectangle(0, 0, Width, Height);
         // The overlay covers the whole primary screen; with no primary screen it keeps its current
         // size at the origin.
-        Bounds = screen;
+        Bounds = Screen.PrimaryScreen?.Bounds ?? new Rectangle(0, 0, Width, Height);
     }
 
     protected override void Paint(Graphics g, Size size)

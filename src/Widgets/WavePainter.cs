@@ -295,12 +295,11 @@ internal static class WavePainter
         // its centre.
         using (var sweep = new LinearGradientBrush(new RectangleF(0, scanY - 34, w, 68), PaintKit.Alpha(c.Accent, 0), PaintKit.Alpha(c.Accent, 0), 90f))
         {
-            var cb = new ColorBlend
+            sweep.InterpolationColors = new ColorBlend
             {
                 Colors = new[] { PaintKit.Alpha(c.Accent, 0), PaintKit.Alpha(c.Accent, 62), PaintKit.Alpha(c.Accent, 0) },
                 Positions = new[] { 0f, 0.5f, 1f }
             };
-            sweep.InterpolationColors = cb;
             g.FillRectangle(sweep, 0, scanY - 34, w, 68);
         }
 
@@ -381,9 +380,8 @@ internal static class WavePainter
                 float y = h - pad - (s + 1) * segH + 1.2f;
                 float height = Math.Max(1.4f, segH - 2.4f);
                 bool on = s < lit;
-                var color = on ? c.Accent : PaintKit.Alpha(c.Accent, 26);
                 // Lit cells shade from Accent2 at the bottom toward Accent at the top.
-                if (on) color = PaintKit.Blend(c.Accent2, c.Accent, s / (float)segs);
+                var color = on ? PaintKit.Blend(c.Accent2, c.Accent, s / (float)segs) : PaintKit.Alpha(c.Accent, 26);
                 using var path = Round.Create(Rectangle.Round(new RectangleF(x, y, barW, height)), 2);
                 using var brush = new SolidBrush(color);
                 g.FillPath(brush, path);
@@ -409,12 +407,12 @@ internal static class WavePainter
             float level = Math.Clamp(levels[MirrorIndex(i, n)], 0f, 1f);
             float half = Math.Max(2f, level * available * 0.44f);
             float x = pad + i * slot + (slot - barW) / 2f;
-            using var pa = Round.Create(Rectangle.Round(new RectangleF(x, mid - half - 1, barW, half)), (int)(barW / 2));
-            g.FillPath(upper, pa);
+            using var upperPath = Round.Create(Rectangle.Round(new RectangleF(x, mid - half - 1, barW, half)), (int)(barW / 2));
+            g.FillPath(upper, upperPath);
             // The reflection is 72% of the upper bar's height and leaves a 1 px gap on each side
             // of the midline.
-            using var pb = Round.Create(Rectangle.Round(new RectangleF(x, mid + 1, barW, half * 0.72f)), (int)(barW / 2));
-            g.FillPath(lower, pb);
+            using var lowerPath = Round.Create(Rectangle.Round(new RectangleF(x, mid + 1, barW, half * 0.72f)), (int)(barW / 2));
+            g.FillPath(lower, lowerPath);
         }
 
         using var line = new Pen(PaintKit.Alpha(c.Text, 22), 1);
